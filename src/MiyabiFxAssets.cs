@@ -485,7 +485,7 @@ namespace MiyabiMercenary {
         /// <summary>
         /// The third argument is never read.
         /// </summary>
-        internal static void Shrink(ParticleSystem ps, AnimationCurve curve, float unused) {
+        internal static void Shrink(ParticleSystem ps, AnimationCurve curve, float unused = 0f) {
             ParticleSystem.SizeOverLifetimeModule sol = ps.sizeOverLifetime;
             sol.enabled = true;
             sol.size = new ParticleSystem.MinMaxCurve(1f, curve);

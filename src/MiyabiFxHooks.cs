@@ -172,7 +172,7 @@ namespace MiyabiMercenary
                 // the frost slash is played through Fx and not through swapped prefabs.
                 if (groundLight2 == null || !groundLight2.IsInstanceOfType(__instance) || !Plugin.FrostVfx.Value) return;
                 MiyabiModel m = Model(__instance);
-                if (m != null && m.Fx) m.Fx.OnSwing(Heavy(__instance) ? MiyabiFx.Swing.BurstSlash : MiyabiFx.Swing.MeleeSlash);
+                if (m != null && m.Fx) m.Fx.OnSwing(Heavy(__instance) ? MiyabiFx.Swing.Finisher : MiyabiFx.Swing.Light);
             }
             catch (Exception e) { Warn(e); }
         }
