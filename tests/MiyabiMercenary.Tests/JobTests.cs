@@ -248,6 +248,8 @@ namespace MiyabiMercenary.Tests
             int Crack() => Object.FindObjectsOfType<ParticleSystem>().Where(p => p.name == "MiyabiHitCrack").Sum(p => p.particleCount);
             Run("stage", "skin 1", "frames 2", "skill whirlwind", "frames 20");
             Assert.True(Crack() > 0);
+            // Re-centred on the ground under the hit, lifted off it.
+            Assert.All(Object.FindObjectsOfType<ParticleSystem>().Where(p => p.name == "MiyabiHitCrack"), p => Assert.InRange(p.transform.position.y, 0.039f, 0.041f));
             Assert.True(Emitter("FrostRings").particleCount > 0);
             Run("stage", "skin 1", "frames 2", "move 30 0 0");
             Program.enemy.transform.position += new Vector3(30, 0, 0);
@@ -297,6 +299,9 @@ namespace MiyabiMercenary.Tests
             Color32[] rim = aura.GetComponent<MeshFilter>().sharedMesh.colors32;
             Assert.True(rim.Max(c => c.a) > 200 && rim.Min(c => c.a) < 50, "bright at the rim, clear facing the camera");
             Assert.True(Emitter("FrostFlames").particleCount > 0, "wisps");
+            // A teleport snaps her into place instead of streaking across.
+            Run("move 20 0 0", "frames 1");
+            Assert.InRange((ghost.transform.position - Bone("頭").position - offset).magnitude, 0f, 0.1f);
             Run("set Ghost false", "frames 1");
             Assert.False(aura.GetComponent<Renderer>().enabled);
             Run("set Ghost true", "skin 0", "frames 1");
