@@ -39,7 +39,6 @@ namespace EntityStates
         protected GameObject gameObject => outer.gameObject;
         protected Transform transform => outer.transform;
         protected CharacterBody characterBody => outer.GetComponent<CharacterBody>();
-        protected T GetComponent<T>() => outer.GetComponent<T>();
 
         public virtual void OnEnter() { }
         public virtual void OnExit() { }

@@ -112,7 +112,6 @@ namespace RoR2
             public Renderer renderer;
             public Material defaultMaterial;
             public ShadowCastingMode defaultShadowCastingMode;
-            public bool ignoreOverlays;
         }
 
         public CharacterBody body;
@@ -130,7 +129,6 @@ namespace RoR2
         public CharacterModel.RendererInfo[] rendererInfos = new CharacterModel.RendererInfo[0];
         public GameObject rootObject;
         public string nameToken;
-        public Texture2D icon;
 
         // Base skins first, then this skin's materials onto the model's renderers.
         internal void Apply(GameObject model)

@@ -211,7 +211,6 @@ namespace RoR2
             var skin = ScriptableObject.CreateInstance<SkinDef>();
             skin.name = "skinMercDefault";
             skin.nameToken = "MERC_DEFAULT_SKIN_NAME";
-            skin.icon = Tex("texMercSkinDefault");
             skin.rootObject = model;
             skin.rendererInfos = (CharacterModel.RendererInfo[])cm.baseRendererInfos.Clone();
             model.AddComponent<ModelSkinController>().skins = new[] { skin };
@@ -240,7 +239,6 @@ namespace RoR2
         static void AddLight(Transform parent, float range)
         {
             var light = Child(parent, "Point Light").AddComponent<Light>();
-            light.color = Orange;
             light.intensity = 3f;
             light.range = range;
         }

@@ -26,7 +26,6 @@ namespace RoR2
     {
         static readonly List<GameObject> prefabs = new List<GameObject>();
 
-        public static int effectCount => prefabs.Count;
         public static bool IsRegistered(GameObject prefab) => prefab && prefabs.Contains(prefab);
 
         internal static void Register(GameObject prefab)

@@ -15,8 +15,6 @@ namespace UnityEngine.AddressableAssets
 
         internal AsyncOperationHandle(T result) { this.result = result; }
 
-        public bool IsDone => true;
-        public T Result => result;
         public T WaitForCompletion() => result;
     }
 

@@ -41,7 +41,6 @@ namespace UnityEngine
         public virtual string name { get => objectName; set => objectName = value; }
         public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => id;
-        public override string ToString() => name + " (" + GetType().FullName + ")";
         public override int GetHashCode() => id;
         public override bool Equals(object other) => ReferenceEquals(this, other) || (other == null && destroyed);
 
@@ -181,8 +180,6 @@ namespace UnityEngine
         internal bool activeSelfValue = true;
         internal Scene sceneValue;
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name)
         {
             this.name = name;
@@ -191,7 +188,6 @@ namespace UnityEngine
             if (!asset) Engine.objects.Add(this);
         }
 
-        public GameObject gameObject => this;
         public Transform transform => (Transform)components[0];
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
@@ -247,7 +243,6 @@ namespace UnityEngine
         public GameObject gameObject => go;
         public Transform transform => go.transform;
         public override string name { get => go.name; set => go.name = value; }
-        public string tag { get => go.tag; set => go.tag = value; }
 
         // Stand-in hook: runs once, when the component's object is first active in a scene.
         internal virtual void Awaken() { }
@@ -296,7 +291,6 @@ namespace UnityEngine
         public Quaternion localRotation { get => rotation0; set => rotation0 = value; }
         public Vector3 localScale { get => scale0; set => scale0 = value; }
         public Vector3 localEulerAngles { get => rotation0.eulerAngles; set => rotation0 = Quaternion.Euler(value); }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
 
         public Transform parent { get => parentValue; set => SetParent(value, true); }
         public Transform root => parentValue is null ? this : parentValue.root;
@@ -345,8 +339,6 @@ namespace UnityEngine
 
         public Vector3 lossyScale => parentValue is null ? scale0 : Vector3.Scale(parentValue.lossyScale, scale0);
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 up => rotation * Vector3.up;
-        public Vector3 right => rotation * Vector3.right;
 
         public void SetPositionAndRotation(Vector3 worldPosition, Quaternion worldRotation)
         {
@@ -355,13 +347,9 @@ namespace UnityEngine
         }
 
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
-        public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
         public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
-        public Vector3 InverseTransformVector(Vector3 v) => worldToLocalMatrix.MultiplyVector(v);
-
-        public void SetParent(Transform newParent) => SetParent(newParent, true);
 
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
@@ -391,11 +379,9 @@ namespace UnityEngine
     public static class Time
     {
         public static float deltaTime { get; internal set; }
-        public static float unscaledDeltaTime { get; internal set; }
         public static float fixedDeltaTime { get; internal set; } = 0.02f;
         public static float time { get; internal set; }
         public static float unscaledTime { get; internal set; }
-        public static int frameCount { get; internal set; }
     }
 
     // Stand-in only: the engine's loop. One Frame call is one frame; it also owns destruction
@@ -413,10 +399,9 @@ namespace UnityEngine
 
         public static void Frame(float dt)
         {
-            Time.deltaTime = Time.unscaledDeltaTime = Time.fixedDeltaTime = dt;
+            Time.deltaTime = Time.fixedDeltaTime = dt;
             Time.time += dt;
             Time.unscaledTime += dt;
-            Time.frameCount++;
             MonoBehaviour[] order = live.OrderBy(b => Order(b.GetType())).ThenBy(b => b.GetInstanceID()).ToArray();
             foreach (MonoBehaviour b in order)
                 if (b.on && !b.started)
@@ -544,7 +529,6 @@ namespace UnityEngine.SceneManagement
     {
         internal Scene(string name) { this.name = name; }
         public string name { get; }
-        public bool IsValid() => name != null;
     }
 
     public static class SceneManager

@@ -80,8 +80,6 @@ namespace UnityEngine
     {
         float[] times = new float[0], values = new float[0], inTangents = new float[0], outTangents = new float[0];
 
-        public int length => times.Length;
-
         static AnimationCurve Make(float t0, float v0, float t1, float v1, float tangent) =>
             new AnimationCurve { times = new[] { t0, t1 }, values = new[] { v0, v1 }, inTangents = new[] { tangent, tangent }, outTangents = new[] { tangent, tangent } };
 
@@ -151,7 +149,6 @@ namespace UnityEngine
         ParticleSystem() { systems.Add(this); }
 
         public int particleCount => particles.Count;
-        public bool isPlaying => playing;
 
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(settings);
@@ -190,12 +187,6 @@ namespace UnityEngine
             }
         }
 
-        public void Clear(bool withChildren = true)
-        {
-            foreach (ParticleSystem ps in Family(withChildren)) ps.particles.Clear();
-        }
-
-        public void Emit(int count) => Spawn(default, count);
         public void Emit(EmitParams emitParams, int count) => Spawn(emitParams, count);
 
         float Draw(MinMaxCurve c) => c.Evaluate(time / settings.duration, Random.value);
@@ -321,11 +312,9 @@ namespace UnityEngine
             public ParticleSystemCurveMode mode { get; set; }
             public float constantMin { get; set; }
             public float constantMax { get; set; }
-            public float constant { get => constantMax; set => constantMax = value; }
             public float curveMultiplier { get; set; }
             public AnimationCurve curveMin { get; set; }
             public AnimationCurve curveMax { get; set; }
-            public AnimationCurve curve { get => curveMax; set => curveMax = value; }
 
             public float Evaluate(float time, float lerpFactor)
             {
@@ -347,7 +336,6 @@ namespace UnityEngine
             public MinMaxGradient(Gradient gradient) : this() { mode = ParticleSystemGradientMode.Gradient; gradientMax = gradient; }
             public MinMaxGradient(Gradient min, Gradient max) : this() { mode = ParticleSystemGradientMode.TwoGradients; gradientMin = min; gradientMax = max; }
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
-            public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
 
             public ParticleSystemGradientMode mode { get; set; }
             public Color colorMin { get; set; }
@@ -415,7 +403,6 @@ namespace UnityEngine
 
             public bool enabled { get => S.emission; set => S.emission = value; }
             public MinMaxCurve rateOverTime { get => S.rateOverTime; set => S.rateOverTime = value; }
-            public int burstCount => S.bursts.Length;
             public void SetBursts(Burst[] bursts) => S.bursts = bursts == null ? new Burst[0] : (Burst[])bursts.Clone();
         }
 

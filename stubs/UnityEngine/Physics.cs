@@ -18,8 +18,6 @@ namespace UnityEngine
     {
         public Vector3 point { get; set; }
         public Vector3 normal { get; set; }
-        public float distance { get; set; }
-        public Collider collider { get; internal set; }
     }
 
     public class Collider : Component
@@ -39,11 +37,6 @@ namespace UnityEngine
 
     public static class Physics
     {
-        public const int DefaultRaycastLayers = ~(1 << 2);
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity) =>
-            Raycast(origin, direction, out hitInfo, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-
         // The nearest box face the ray enters within maxDistance; a ray starting inside a box
         // does not hit it, as in Unity.
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask,
@@ -64,7 +57,7 @@ namespace UnityEngine
                     if (!Slab(origin, dir, c, s, out float enter, out int axis) || enter > best) continue;
                     var normal = Vector3.zero;
                     normal[axis] = dir[axis] > 0f ? -1f : 1f;
-                    hitInfo = new RaycastHit { point = origin + dir * enter, normal = normal, distance = enter, collider = box };
+                    hitInfo = new RaycastHit { point = origin + dir * enter, normal = normal };
                     best = enter;
                     found = true;
                 }

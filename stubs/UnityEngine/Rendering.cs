@@ -98,12 +98,6 @@ namespace UnityEngine
             else if (CheckIndices(triangles)) submeshes[submesh] = Copy(triangles);
         }
 
-        public int[] GetTriangles(int submesh)
-        {
-            if (submesh < 0 || submesh >= submeshes.Count) throw new IndexOutOfRangeException("Failed getting triangles. Submesh index is out of bounds.");
-            return Copy(submeshes[submesh]);
-        }
-
         bool CheckIndices(int[] t)
         {
             t ??= new int[0];
@@ -193,12 +187,6 @@ namespace UnityEngine
             if (colors == null || colors.Length != width * height)
                 throw new ArgumentException("Texture2D.SetPixels32: the array needs " + width * height + " colours.");
             pixels = (Color32[])colors.Clone();
-        }
-
-        public Color32[] GetPixels32()
-        {
-            Readable();
-            return (Color32[])pixels.Clone();
         }
 
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
@@ -296,10 +284,8 @@ namespace UnityEngine
         public Shader shader { get; set; }
         public int renderQueue { get; set; } = 2000;
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public string[] shaderKeywords => keywords.ToArray();
 
         public bool HasProperty(string name) => shader && shader.Declares(name);
-        public bool HasProperty(int nameID) => HasProperty(Shader.NameOf(nameID));
 
         // Values are kept even for properties the shader lacks; reading one neither declared nor set
         // reports it, as Unity does, and gives the default.
@@ -311,17 +297,11 @@ namespace UnityEngine
         }
 
         public void SetTexture(string name, Texture value) => textures[name] = value;
-        public void SetTexture(int nameID, Texture value) => SetTexture(Shader.NameOf(nameID), value);
         public Texture GetTexture(string name) => Get(textures, name);
-        public Texture GetTexture(int nameID) => GetTexture(Shader.NameOf(nameID));
         public void SetColor(string name, Color value) => colors[name] = value;
         public void SetColor(int nameID, Color value) => SetColor(Shader.NameOf(nameID), value);
         public Color GetColor(string name) => Get(colors, name);
-        public Color GetColor(int nameID) => GetColor(Shader.NameOf(nameID));
         public void SetFloat(string name, float value) => floats[name] = value;
-        public void SetFloat(int nameID, float value) => SetFloat(Shader.NameOf(nameID), value);
-        public float GetFloat(string name) => Get(floats, name);
-        public float GetFloat(int nameID) => GetFloat(Shader.NameOf(nameID));
 
         public void EnableKeyword(string keyword)
         {
@@ -329,7 +309,6 @@ namespace UnityEngine
         }
 
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
 
         protected override Object CloneAsset()
         {
@@ -346,13 +325,8 @@ namespace UnityEngine
 
         public void Clear() { colors.Clear(); floats.Clear(); }
         public void SetColor(int nameID, Color value) => colors[nameID] = value;
-        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public Color GetColor(int nameID) => colors.TryGetValue(nameID, out Color c) ? c : default;
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
-        public void SetFloat(int nameID, float value) => floats[nameID] = value;
-        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
-        public float GetFloat(int nameID) => floats.TryGetValue(nameID, out float f) ? f : 0f;
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
 
         internal void CopyTo(MaterialPropertyBlock other)
         {
@@ -402,7 +376,6 @@ namespace UnityEngine
         [SerializeField] Mesh meshValue;
 
         public Mesh sharedMesh { get => meshValue; set => meshValue = value; }
-        public Mesh mesh { get => meshValue; set => meshValue = value; }
     }
 
     public sealed class MeshRenderer : Renderer { }
@@ -433,13 +406,10 @@ namespace UnityEngine
     {
         [field: SerializeField] public float intensity { get; set; } = 1f;
         [field: SerializeField] public float range { get; set; } = 10f;
-        [field: SerializeField] public Color color { get; set; } = Color.white;
     }
 
     public sealed class Camera : Behaviour
     {
-        [field: SerializeField] public float fieldOfView { get; set; } = 60f;
-
         // The first enabled camera, active in the scene, on an object tagged "MainCamera".
         public static Camera main
         {
