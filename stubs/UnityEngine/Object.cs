@@ -279,7 +279,7 @@ namespace UnityEngine
         internal bool on, started;
     }
 
-    public sealed class Transform : Component, IEnumerable
+    public sealed class Transform : Component
     {
         Vector3 position0;
         Quaternion rotation0 = Quaternion.identity;
@@ -296,7 +296,6 @@ namespace UnityEngine
         public Transform root => parentValue is null ? this : parentValue.root;
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
-        public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
         // A name, or a path of names split by '/', below this transform.
         public Transform Find(string path)
@@ -394,9 +393,6 @@ namespace UnityEngine
         static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
         internal static int loading, makingAssets;
 
-        // Everything a message throws is printed, as the engine's console would, and the loop goes on.
-        public static readonly List<Exception> Errors = new List<Exception>();
-
         public static void Frame(float dt)
         {
             Time.deltaTime = Time.fixedDeltaTime = dt;
@@ -432,9 +428,9 @@ namespace UnityEngine
             if (b.destroyed && message != "OnDestroy") return;
             MethodInfo m = Message(b.GetType(), message);
             try { m?.Invoke(b, null); }
+            // What a message throws is printed, as the engine's console would, and the loop goes on.
             catch (TargetInvocationException e)
             {
-                Errors.Add(e.InnerException);
                 Console.Error.WriteLine(message + " of " + b.GetType().Name + " threw: " + e.InnerException);
             }
         }
