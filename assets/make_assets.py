@@ -36,6 +36,7 @@ def box(p0, p1, hw, hd=None):
 
 
 # ---- skeleton (about 16 units tall, feet at y 0, facing +Z, left at -X) ----
+K = 1.3  # written K times as large, so her hips stand at the plug-in's scabbard mouth height (11.55)
 B, P = [], {}  # [(name, parent, pos)], name -> index
 def bone(name, parent, pos): P[name] = len(B); B.append((name, P[parent] if parent else -1, pos))
 
@@ -115,8 +116,8 @@ def gun(w, p0, p1, hw, hd, muzzle):
 
 
 w = W('MIYABI01'); w.i(len(B))
-for nm, par, p in B: w.s(nm); w.i(par); w.v(p); w.i(-1); w.f(0)
-w.i(len(V)); w.v(*V); w.v(*N); w.v(*UV)
+for nm, par, p in B: w.s(nm); w.i(par); w.v(mul(p, K)); w.i(-1); w.f(0)
+w.i(len(V)); w.v(*[mul(x, K) for x in V]); w.v(*N); w.v(*UV)
 for b in WB: w.i(b, 0, 0, 0); w.f(1, 0, 0, 0)
 w.i(3)
 for tex, tri in zip(('miyabi_body.png', 'miyabi_face.png', 'miyabi_hair.png'), SUB): w.s(tex); w.i(len(tri), *tri)
@@ -126,23 +127,23 @@ for nm in curl:
     h = math.radians(-4 if nm[0] == '右' else 4) / 2
     w.i(P[nm]); w.f(0, 0, math.sin(h), math.cos(h))
 for sd in '左右':
-    wr = pos(sd + '手首'); w.v(add(add(wr, mul(sub(pos(sd + '中指１'), wr), 0.55)), (0, -0.25, 0.1)))
+    wr = pos(sd + '手首'); w.v(mul(add(add(wr, mul(sub(pos(sd + '中指１'), wr), 0.55)), (0, -0.25, 0.1)), K))
 gun(w, (0, 0, 0), (0, 12, 0), 0.06, 0.2, (0, 12, 0))
-gun(w, (0, 0, 0), (0, -11, 0), 0.12, 0.3, (0, 0, 0))
+gun(w, (0, 0, 0), (0, 11, 0), 0.12, 0.3, (0, 0, 0))
 w.i(len(PT))
-for p in PT: w.i(p[0]); w.v(p[1]); w.i(*p[2:5]); w.f(*p[5:])
+for p in PT: w.i(p[0]); w.v(mul(p[1], K)); w.i(*p[2:5]); w.f(*p[5:9], p[9] * K)
 w.i(len(LINKS))
-for a, b, r in LINKS: w.i(a, b); w.f(r)
+for a, b, r in LINKS: w.i(a, b); w.f(r * K)
 w.i(len(COL))
-for nm, a, b, r in COL: w.i(P[nm]); w.v(a, b); w.f(r)
+for nm, a, b, r in COL: w.i(P[nm]); w.v(mul(a, K), mul(b, K)); w.f(r * K)
 w.save('miyabi.bin')
 
 # ---- chair: seat and back boxes, about 8 tall ----
 w, vs, ns, tri = W('MCHAIR01'), [], [], []
 for p0, p1, hw, hd in (((0, 0, 0), (0, 4.5, 0), 3, 3), ((0, 4.5, -2.7), (0, 8, -2.7), 3, 0.3)):
     v, n, _, t = box(p0, p1, hw, hd); tri += [len(vs) + x for x in t]; vs += v; ns += n
-w.i(len(vs)); w.v(*vs); w.v(*ns); w.i(len(tri), *tri); w.v((2.5, 9, 1))
-h = math.radians(10) / 2; w.f(0, 0, math.sin(h), math.cos(h)); w.f(3.0)
+w.i(len(vs)); w.v(*[mul(x, K) for x in vs]); w.v(*ns); w.i(len(tri), *tri); w.v(mul((2.5, 9, 1), K))
+h = math.radians(10) / 2; w.f(0, 0, math.sin(h), math.cos(h)); w.f(3.0 * K)
 w.save('miyabi_chair.bin')
 
 # ---- ghost: icosahedron shell (radius 1, horn weight rising to the top) and an eye quad ----

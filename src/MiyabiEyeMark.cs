@@ -217,6 +217,13 @@ namespace MiyabiMercenary
         // LateUpdate: after the host's visuals have settled this frame.
         void LateUpdate()
         {
+            // The mark goes with the last Miyabi or the setting; OnDestroy shows the stock
+            // renderers again, and a later refresh can mark the instance anew.
+            if (!Plugin.EyeMark.Value || MiyabiFx.Live == 0)
+            {
+                Destroy(this);
+                return;
+            }
             if (!eye)
             {
                 return;

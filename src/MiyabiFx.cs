@@ -25,6 +25,7 @@ namespace MiyabiMercenary
         private static readonly Vector3 BladeTip = new Vector3(0f, 11f, 0.45f);
         private Vector3 lastBase, lastTip;
         private bool haveBlade;
+        private bool throwPending;
 
         private float swingTime;            // seconds of trail left after an attack
         private float dashTime;
@@ -210,9 +211,10 @@ namespace MiyabiMercenary
         {
             if (!Shown) return;
             swingTime = 0.35f;
-            BladeBurst(8);
-            var t = owner.KatanaTransform;
-            if (t) Flare(t.TransformPoint(BladeTip), 0.55f);
+            // The model draws the blade into her hand only in its next LateUpdate, so the burst
+            // waits for that, and no trail is swept from the scabbard.
+            haveBlade = false;
+            throwPending = true;
         }
 
         internal void OnDashEnd()
@@ -259,7 +261,7 @@ namespace MiyabiMercenary
             }
             // Forgetting the blade pose here stops the next shown frame from sweeping a trail from
             // a stale position.
-            if (!Shown) { haveBlade = false; swingTime = dashTime = 0f; return; }
+            if (!Shown) { haveBlade = false; throwPending = false; swingTime = dashTime = 0f; return; }
             float dt = Time.deltaTime;
             var katana = owner.KatanaTransform;
 
@@ -267,6 +269,7 @@ namespace MiyabiMercenary
             if (katana)
             {
                 Vector3 baseP = katana.TransformPoint(BladeBase), tip = katana.TransformPoint(BladeTip);
+                if (throwPending) { BladeBurst(8); Flare(tip, 0.55f); }
                 if (haveBlade && swingTime > 0f)
                 {
                     float edge = (tip - lastTip).magnitude;
@@ -301,6 +304,7 @@ namespace MiyabiMercenary
                 // Saved as the start of the next frame's sweep.
                 lastBase = baseP; lastTip = tip; haveBlade = true;
             }
+            throwPending = false;
 
             // Dash: flame torn off the body, streaming backwards.
             if (dashTime > 0f)

@@ -230,7 +230,8 @@ namespace MiyabiMercenary {
         }
 
         private static Material RecolorMaterial(Material m) {
-            if (!IsRemap(m)) { return m; }
+            // The swipe pass's own frost copies are already done and are left as they are.
+            if (!IsRemap(m) || m.name.EndsWith("_MiyabiCrescent") || m.name.EndsWith("_MiyabiFrost")) { return m; }
             Material fx;
             // Recoloured materials are cached per source, so effects that share a material also
             // share a single frost copy.

@@ -167,17 +167,17 @@ namespace MiyabiMercenary
 
         internal bool IsActive => active;
 
-        internal Transform KatanaTransform => katana ? katana.transform : null;
+        internal Transform KatanaTransform => katana && Plugin.Katana.Value ? katana.transform : null;
 
-        internal bool ShowsMiyabi => active || WantMiyabi();
+        internal bool ShowsMiyabi => active || (WantMiyabi() && MiyabiAssets.Data != null);
 
         // CharacterBody.portraitIcon is a plain field, so lobby/select UI follows it without hooking that UI.
         void SetPortrait(bool miyabi)
         {
-            if (miyabi)
+            if (miyabi && Plugin.Portrait.Value)
             {
                 CharacterBody body = model ? model.body : null;
-                if (!body || !MiyabiUI.Portrait || !Plugin.Portrait.Value) return;
+                if (!body || !MiyabiUI.Portrait) return;
 
                 if (body != portraitBody)
                 {
@@ -278,7 +278,8 @@ namespace MiyabiMercenary
 
                     vfxHider.KeepHidden();
                 }
-                else vfxHider.Restore();
+                // Restore forgets what it found, so turning the setting on again scans afresh.
+                else { vfxHider.Restore(); vfxScanUntil = Time.unscaledTime + 3f; }
 
                 SetPortrait(true);
                 // Read once before the item block, so the 0.5 s timer advances even while item
@@ -360,6 +361,7 @@ namespace MiyabiMercenary
                 ResetPhysics();   // so a fresh spawn does not inherit the last run's hair angles
                 vfxScanUntil = Time.unscaledTime + 3f;
                 nextVfxScan = 0;
+                nextItemScan = nextKeep = 0;
             }
             catch (Exception e)
             {
@@ -1040,6 +1042,8 @@ namespace MiyabiMercenary
             // Only the bones the pose names are driven.
             if (menuBones == null || menuBonesChair != chair)
             {
+                // Bones the other pose drove go back to rest, so none keeps that pose's turn.
+                if (menuBones != null) foreach (int b in menuBones) bones[b].localRotation = Quaternion.identity;
                 menuBonesChair = chair;
                 List<int> ids = new List<int>();
                 List<Quaternion> rots = new List<Quaternion>();
@@ -1108,8 +1112,9 @@ namespace MiyabiMercenary
             // Put away from the hand: the blade glides into the mouth instead of jumping there.
             if (sheatheing)
             {
-                sheatheFromPos = katana.transform.position;
-                sheatheFromRot = katana.transform.rotation;
+                // The start is kept in her root's space, so it moves and turns with her.
+                sheatheFromPos = root.transform.InverseTransformPoint(katana.transform.position);
+                sheatheFromRot = Quaternion.Inverse(root.transform.rotation) * katana.transform.rotation;
                 // Parented keeping its world pose, so the glide starts exactly where the hand left
                 // it.
                 katana.transform.SetParent(root.transform, true);
@@ -1145,8 +1150,8 @@ namespace MiyabiMercenary
             if (sheatheT < PalmAlong)
             {
                 float k = Mathf.SmoothStep(0, 1, sheatheT / PalmAlong);
-                katana.transform.SetPositionAndRotation(Vector3.Lerp(sheatheFromPos, apex, k),
-                    Quaternion.Slerp(sheatheFromRot, restRot, k));
+                katana.transform.SetPositionAndRotation(Vector3.Lerp(root.transform.TransformPoint(sheatheFromPos), apex, k),
+                    Quaternion.Slerp(root.transform.rotation * sheatheFromRot, restRot, k));
             }
             else if (sheatheT < 1)
             {

@@ -78,11 +78,14 @@ namespace BepInEx.Configuration
 
         public string GetSerializedValue() => Convert.ToString(BoxedValue, CultureInfo.InvariantCulture);
 
-        // A value that doesn't parse leaves the setting as it was.
+        // A value that doesn't parse leaves the setting as it was, and says so.
         public void SetSerializedValue(string value)
         {
             try { BoxedValue = TypeDescriptor.GetConverter(SettingType).ConvertFromInvariantString(value.Trim()); }
-            catch (Exception e) when (e is FormatException || e.InnerException is FormatException || e is NotSupportedException) { }
+            catch (Exception e) when (e is FormatException || e.InnerException is FormatException || e is NotSupportedException)
+            {
+                Console.Error.WriteLine($"Config [{Definition.Section}] {Definition.Key}: \"{value}\" is not a {SettingType.Name}, kept {GetSerializedValue()}");
+            }
         }
     }
 
@@ -172,6 +175,9 @@ namespace BepInEx.Configuration
                     text.Add("");
                 }
             }
+            // Settings read from the file that nothing binds are kept as they were.
+            foreach (KeyValuePair<ConfigDefinition, string> other in read.Where(r => !entries.ContainsKey(r.Key)))
+                text.AddRange(new[] { "[" + other.Key.Section + "]", "", other.Key.Key + " = " + other.Value, "" });
             File.WriteAllLines(ConfigFilePath, text);
         }
     }

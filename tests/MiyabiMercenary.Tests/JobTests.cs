@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -42,6 +43,15 @@ namespace MiyabiMercenary.Tests
             Run("set Katana false");
             Assert.False(Plugin.Katana.Value);
             Assert.Contains("\nKatana = False\n", File.ReadAllText(ConfigPath));
+            Assert.Contains("\nNote = kept\n", File.ReadAllText(ConfigPath));
+            TextWriter stderr = Console.Error;
+            var errors = new StringWriter();
+            Console.SetError(errors);
+            try { Run("set HideItems flase"); }
+            finally { Console.SetError(stderr); }
+            Assert.Contains("HideItems: \"flase\"", errors.ToString());
+            GameObject finisher = MiyabiFxAssets.Swap(Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Merc/MercSwordFinisherSlash.prefab").WaitForCompletion());
+            Assert.All(finisher.GetComponentsInChildren<Renderer>(true).SelectMany(r => r.sharedMaterials), m => Assert.DoesNotMatch("_Miyabi.*_Miyabi", m.name));
         }
 
         [Fact]
@@ -69,6 +79,9 @@ namespace MiyabiMercenary.Tests
                 Assert.Single(Lines(LogLevel.Error), l => l.StartsWith("Could not load miyabi.bin"));
                 Assert.Equal("mdlMercMesh", Vanilla.sharedMesh.name);
                 Assert.False(Program.Model.Find("MiyabiKid"));
+                Run("skill slash3", "frames 20");
+                Assert.Contains("MercSwordFinisherSlash(Clone)", Effects());
+                Assert.DoesNotContain(Effects(), e => e.Contains("Miyabi"));
             }
             finally
             {
@@ -97,12 +110,22 @@ namespace MiyabiMercenary.Tests
             Run("stage", "skin 1", "frames 2");
             Transform katana = Bone("MiyabiKatana");
             Assert.Equal("MiyabiScabbard", katana.parent.name);
+            // The scabbard hangs at her hips, and the sheathed blade lies inside it.
+            Transform scabbard = Bone("MiyabiScabbard");
+            Assert.InRange(scabbard.position.y - Bone("pelvis").position.y, -0.15f, 0.15f);
+            Bounds sheath = scabbard.GetComponent<MeshFilter>().sharedMesh.bounds;
+            Assert.InRange(scabbard.InverseTransformPoint(katana.TransformPoint(katana.GetComponent<MeshFilter>().sharedMesh.bounds.center)).y, sheath.min.y, sheath.max.y);
             Run("skill slash1", "frames 10");
             Assert.Equal("MiyabiKid", katana.parent.name);
             Assert.InRange((katana.position - Bone("右手首").position).magnitude, 0f, 0.15f);
             // 0.5 s of skill, 0.4 s held, then the glide into the scabbard.
             Run("frames 45");
             Assert.Equal("MiyabiKid", katana.parent.name);
+            // Mid-glide, she runs on and the blade goes with her.
+            Run("frames 3");
+            Vector3 offset = katana.position - Program.player.transform.position;
+            Run("move 0 0 3", "frames 1");
+            Assert.InRange((katana.position - Program.player.transform.position - offset).magnitude, 0f, 0.5f);
             Run("frames 20");
             Assert.Equal("MiyabiScabbard", katana.parent.name);
             Assert.True(katana.GetComponent<MeshRenderer>().enabled);
@@ -143,6 +166,8 @@ namespace MiyabiMercenary.Tests
             Assert.Equal("MiyabiKid", Bone("MiyabiScabbard").parent.name);
             Run("set MenuChair false", "frames 1");
             Assert.False(Bone("MiyabiChair").gameObject.activeSelf);
+            // The seated pose's wrist turn is not kept by the standing pose, which leaves it alone.
+            Assert.InRange(Mathf.Abs(Quaternion.Dot(Bone("右手首").localRotation, Quaternion.identity)), 0.99999f, 1.00001f);
             Assert.Equal("左手首", Bone("MiyabiScabbard").parent.name);
 
             string assets = Plugin.AssetsDir;
@@ -185,6 +210,11 @@ namespace MiyabiMercenary.Tests
             Run("set HideItems true", "set HideVfx true", "frames 1", "skin 0", "frames 1");
             Assert.True(!item.forceRenderingOff && itemLight.enabled);
             Assert.All(effects, r => Assert.False(r.forceRenderingOff));
+
+            Run("skin 1", "frames 1");
+            Assert.True(item.forceRenderingOff);
+            Run("frames 200", "set HideVfx false", "frames 1", "set HideVfx true", "frames 1");
+            Assert.All(effects, r => Assert.True(r.forceRenderingOff));
         }
 
         [Fact]
@@ -196,6 +226,8 @@ namespace MiyabiMercenary.Tests
             Run("skin 0", "frames 1");
             Assert.Equal("texMercIcon", body.portraitIcon.name);
             Run("set Portrait false", "skin 1", "frames 1");
+            Assert.Equal("texMercIcon", body.portraitIcon.name);
+            Run("set Portrait true", "frames 1", "set Portrait false", "frames 1");
             Assert.Equal("texMercIcon", body.portraitIcon.name);
         }
 
@@ -240,7 +272,19 @@ namespace MiyabiMercenary.Tests
             Run("frames 60", "skill evis", "frames 40");
             Assert.True(Emitter("FrostFlames").particleCount > 20, "Evis bloom while she is hidden");
             Assert.False(Bone("MiyabiMesh").GetComponent<Renderer>().enabled);
+
+            // The knife throw bursts off the blade once it is drawn into her hand.
+            var harmony = new HarmonyLib.Harmony("tests.burst");
+            harmony.Patch(HarmonyLib.AccessTools.Method(typeof(MiyabiFx), "BladeBurst"), prefix: new HarmonyLib.HarmonyMethod(typeof(JobTests), nameof(BeforeBurst)));
+            try { Run("frames 120", "skill throw", "frames 2"); }
+            finally { harmony.UnpatchAll("tests.burst"); }
+            Assert.Equal(new[] { "MiyabiKid" }, bursts);
+            Run("frames 120", "set Katana false", "skill slash1", "frames 10", "bone upper_arm.r 0 60 0", "frames 1", "bone upper_arm.r 0 -60 0", "frames 1");
+            Assert.Equal(0, Emitter("FrostFlames").particleCount);
         }
+
+        static readonly List<string> bursts = new List<string>();
+        static void BeforeBurst() => bursts.Add(Bone("MiyabiKatana").parent.name);
 
         [Fact]
         public void RingsAndTheCrackNeedGroundBelow()
@@ -284,6 +328,12 @@ namespace MiyabiMercenary.Tests
 
             Run("skin 0", "frames 2", "expose on", "frames 3", "expose off", "set EyeMark false", "skin 1", "frames 2", "expose on", "frames 3");
             Assert.Empty(Object.FindObjectsOfType<MiyabiEyeMark>());
+
+            Run("expose off", "frames 30", "set EyeMark true", "expose on", "frames 3");
+            GameObject icon = Object.FindObjectsOfType<MiyabiEyeMark>().Single().gameObject;
+            Run("skin 0", "frames 2");
+            Assert.Empty(Object.FindObjectsOfType<MiyabiEyeMark>());
+            Assert.All(icon.GetComponentsInChildren<Renderer>(), r => Assert.False(r.forceRenderingOff));
         }
 
         [Fact]

@@ -36,7 +36,7 @@ namespace MiyabiMercenary.Tests
             if (StartLog == null)
             {
                 Paths.ConfigPath = Directory.CreateTempSubdirectory("miyabi-config").FullName;
-                File.WriteAllText(ConfigPath, "[Debug]\nDebugLog = true\n");
+                File.WriteAllText(ConfigPath, "[Debug]\nDebugLog = true\n\n[Extra]\nNote = kept\n");
                 BepInEx.Logging.Logger.Listeners.Add(new Listener());
                 Program.Start();
                 ConfigAtStart = File.ReadAllText(ConfigPath);
