@@ -260,9 +260,8 @@ namespace MiyabiMercenary {
                 bool dirty = false;
                 for (int i = 0; i < ms.Length; i++) {
                     Material fx = RecolorMaterial(ms[i]);
-                    // The cast to Object makes this a reference comparison, so the array is
-                    // written back only when a material changed.
-                    if ((Object)fx != (Object)ms[i]) { ms[i] = fx; dirty = true; }
+                    // The array is written back only when a material changed.
+                    if (fx != ms[i]) { ms[i] = fx; dirty = true; }
                 }
                 if (dirty) { r.sharedMaterials = ms; }
                 ParticleSystemRenderer pr = r as ParticleSystemRenderer;

@@ -298,10 +298,9 @@ namespace MiyabiMercenary
             wispTimer -= dt;
             if (wispTimer <= 0f && owner.Fx && Plugin.FrostVfx.Value)
             {
-                float sp = vel.magnitude;
                 // A wisp spawns every 0.03 s while moving faster than 1 m/s and every 0.07 s
                 // otherwise. The spawns drift opposite the motion and upward.
-                wispTimer = sp > 1f ? 0.03f : 0.07f;
+                wispTimer = vel.magnitude > 1f ? 0.03f : 0.07f;
                 owner.Fx.Wisp(transform.position + UnityEngine.Random.onUnitSphere * 0.15f - vel.normalized * 0.1f,
                     -vel * 0.25f + Vector3.up * UnityEngine.Random.Range(0.2f, 0.6f));
             }

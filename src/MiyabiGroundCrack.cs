@@ -16,8 +16,7 @@ namespace MiyabiMercenary {
             // reaches 5 units, to 4.5 below the hit.
             Vector3 origin = transform.position + Vector3.up * 0.5f;
             RaycastHit hit;
-            LayerIndex world = LayerIndex.world;
-            if (Physics.Raycast(origin, Vector3.down, out hit, 5f, world.mask, QueryTriggerInteraction.Ignore)) {
+            if (Physics.Raycast(origin, Vector3.down, out hit, 5f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) {
                 // The 0.04 lift along the surface normal keeps the flat crack from z-fighting with
                 // the ground.
                 crack.transform.position = hit.point + hit.normal * 0.04f;
