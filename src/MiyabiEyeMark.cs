@@ -132,13 +132,13 @@ namespace MiyabiMercenary
             m.EnableKeyword("DISABLEREMAP");
             F("_DisableRemapOn", 1);
             F("_VertexColorOn", 0);
-            // Both blend factors are used together: 5 and 10 are SrcAlpha and OneMinusSrcAlpha.
-            F("_SrcBlend", 5); F("_DstBlend", 10); // alpha blend
+            F("_SrcBlend", (float)UnityEngine.Rendering.BlendMode.SrcAlpha); // alpha blend
+            F("_DstBlend", (float)UnityEngine.Rendering.BlendMode.OneMinusSrcAlpha);
             F("_InternalSimpleBlendMode", 1);
             F("_Boost", 1); F("_AlphaBoost", 1); F("_AlphaBias", 0);
             F("_ExternalAlpha", 1); F("_Fade", 1);
-            // ZTest 8 is Always, so the eye draws through geometry; Cull 0 makes it double-sided.
-            F("_ZTest", 8); F("_Cull", 0);
+            // ZTest Always draws the eye through geometry; Cull 0 makes it double-sided.
+            F("_ZTest", (float)UnityEngine.Rendering.CompareFunction.Always); F("_Cull", 0);
             m.SetColor(TintId, Color.white);
             material = m;
             return material;

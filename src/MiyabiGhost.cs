@@ -111,8 +111,8 @@ namespace MiyabiMercenary
                 shellMat.EnableKeyword("VERTEXCOLOR");
                 // One/One blending is additive, so alpha only scales brightness. That is why Glow
                 // drives the rim through vertex alpha.
-                SetF(shellMat, "_SrcBlend", 1f);
-                SetF(shellMat, "_DstBlend", 1f);
+                SetF(shellMat, "_SrcBlend", (float)BlendMode.One);
+                SetF(shellMat, "_DstBlend", (float)BlendMode.One);
                 SetF(shellMat, "_InternalSimpleBlendMode", 0f);
                 SetF(shellMat, "_Boost", 1.6f);
                 SetF(shellMat, "_AlphaBoost", 1.0f);

@@ -1088,7 +1088,7 @@ namespace MiyabiMercenary
                 scabbard.transform.SetParent(hand, false);
                 scabbard.transform.localRotation = rot;
                 // The scabbard is held 0.7 units along its own axis below the palm point.
-                scabbard.transform.localPosition = palmLocal[0] - rot * new Vector3(0, 0.7f, 0);
+                scabbard.transform.localPosition = palmLocal[0] - rot * new Vector3(0, MenuPose.ScabbardGrip, 0);
             }
             else
             {
@@ -1126,7 +1126,7 @@ namespace MiyabiMercenary
             katana.transform.localRotation = Quaternion.identity;
             // -1.25 along the scabbard's axis seats the blade in the mouth. AnimateSheathe uses
             // the same offset.
-            katana.transform.localPosition = new Vector3(0, -1.25f, 0);
+            katana.transform.localPosition = new Vector3(0, -MenuPose.SheathedKatana, 0);
             katana.transform.localScale = Vector3.one;
         }
 
@@ -1139,7 +1139,7 @@ namespace MiyabiMercenary
             // takes roughly 13 frames.
             sheatheT += dt / SheatheTime;
             Transform mouth = scabbard.transform;
-            Vector3 restPos = mouth.TransformPoint(new Vector3(0, -1.25f, 0));
+            Vector3 restPos = mouth.TransformPoint(new Vector3(0, -MenuPose.SheathedKatana, 0));
             Quaternion restRot = mouth.rotation;
             // The in-line point sits 9.5 units back along the scabbard's axis, so the final slide
             // runs straight into the mouth.
@@ -1164,7 +1164,7 @@ namespace MiyabiMercenary
                 sheatheT = -1;
                 katana.transform.SetParent(mouth, false);
                 katana.transform.localRotation = Quaternion.identity;
-                katana.transform.localPosition = new Vector3(0, -1.25f, 0);
+                katana.transform.localPosition = new Vector3(0, -MenuPose.SheathedKatana, 0);
                 katana.transform.localScale = Vector3.one;
             }
         }
