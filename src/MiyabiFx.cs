@@ -116,10 +116,10 @@ namespace MiyabiMercenary
             mmain.gravityModifier = 0.2f;
             // Limit-velocity dampens the motes, so directed bursts cannot fly off
             // in a straight line.
-            var ldt = motes.limitVelocityOverLifetime;
-            ldt.enabled = true;
-            ldt.limit = 1.2f;
-            ldt.dampen = 0.12f;
+            var lv = motes.limitVelocityOverLifetime;
+            lv.enabled = true;
+            lv.limit = 1.2f;
+            lv.dampen = 0.12f;
 
             // Skill bursts. Stars pop at the hit, flares are rays with stretched
             // quads so they read as directional, rings lie flat on the ground.
@@ -272,10 +272,10 @@ namespace MiyabiMercenary
                 if (throwPending) { BladeBurst(8); Flare(tip, 0.55f); }
                 if (haveBlade && swingTime > 0f)
                 {
-                    float edge = (tip - lastTip).magnitude;
+                    float travel = (tip - lastTip).magnitude;
                     // Example: the tip travels 1 m, so carry gains 3.125; 3 particles are emitted
                     // and 0.125 carries into the next frame.
-                    carry += edge / 0.32f;                      // one particle per 32cm of travel
+                    carry += travel / 0.32f;                      // one particle per 32cm of travel
                     // At most 5 per frame. A 3 m jump gives 9.375, emits 5 and keeps 4.375 for
                     // later frames.
                     int n = Mathf.Min(5, (int)carry);

@@ -162,31 +162,31 @@ namespace MiyabiMercenary {
         private static void Copy(string name, Action<GameObject, GameObject> edit) {
             GameObject src = Plugin.LoadAsset<GameObject>(Merc + name + ".prefab");
             if (!src) { return; }
-            GameObject a = Make(src, name + "Miyabi", delegate(GameObject x) { edit(src, x); });
-            if (a) {
-                swaps[src] = a;
+            GameObject copy = Make(src, name + "Miyabi", delegate(GameObject x) { edit(src, x); });
+            if (copy) {
+                swaps[src] = copy;
             }
         }
 
         private static GameObject Make(GameObject src, string name, Action<GameObject> edit) {
             try {
-                GameObject a = Object.Instantiate(src, holder.transform);
-                a.name = name;
-                edit(a);
+                GameObject copy = Object.Instantiate(src, holder.transform);
+                copy.name = name;
+                edit(copy);
                 // Every copy maps back to its source, so Swap and Original can take either a
                 // vanilla prefab or a copy.
-                originals[a] = src;
+                originals[copy] = src;
 
                 // Only prefabs with an EffectComponent go through effect registration; the others
                 // are returned unregistered but still usable.
-                if (a.GetComponent<EffectComponent>()) {
-                    if (ContentAddition.AddEffect(a)) {
-                        registered.Add(a);
+                if (copy.GetComponent<EffectComponent>()) {
+                    if (ContentAddition.AddEffect(copy)) {
+                        registered.Add(copy);
                     } else {
                         Plugin.Log.LogWarning("Miyabi effect not registered: " + name);
                     }
                 }
-                return a;
+                return copy;
             } catch (Exception ex) {
                 Plugin.Log.LogWarning("Miyabi effect copy failed: " + name + " " + ex);
                 return null;

@@ -1082,9 +1082,9 @@ namespace MiyabiMercenary
             else if (mode == 2)
             {
                 Transform hand = bones[handBone[0]];
-                Quaternion vanilla = Quaternion.LookRotation(Vector3.forward, Vector3.down);
+                Quaternion scabbardFrame = Quaternion.LookRotation(Vector3.forward, Vector3.down);
                 // Maps the scabbard's forward and down frame onto the left hand's palm frame.
-                Quaternion rot = handFrame[0] * Quaternion.Inverse(vanilla);
+                Quaternion rot = handFrame[0] * Quaternion.Inverse(scabbardFrame);
                 scabbard.transform.SetParent(hand, false);
                 scabbard.transform.localRotation = rot;
                 // The scabbard is held 0.7 units along its own axis below the palm point.
@@ -1380,19 +1380,19 @@ namespace MiyabiMercenary
                 string scene = gameObject.scene.name;
                 // Being in the lobby scene, or under a mannequin component, counts as character
                 // select.
-                bool hug = string.Equals(scene, "lobby", StringComparison.OrdinalIgnoreCase);
-                if (!hug)
+                bool inMenu = string.Equals(scene, "lobby", StringComparison.OrdinalIgnoreCase);
+                if (!inMenu)
                     foreach (Component component in GetComponentsInParent<Component>(true))
                         if (component && component.GetType().Name.StartsWith("SurvivorMannequin", StringComparison.Ordinal))
                         {
-                            hug = true;
+                            inMenu = true;
                             break;
                         }
 
-                if (hug && !menuPose)
+                if (inMenu && !menuPose)
                     Plugin.Log.LogInfo(
                         $"Miyabi in the character select on {name}, scale {transform.lossyScale.x:0.###}");
-                menuPose = hug;
+                menuPose = inMenu;
             }
 
             return menuPose;
@@ -1527,63 +1527,63 @@ namespace MiyabiMercenary
         {
             if (hairIdx == null)
             {
-                List<int> strands = new List<int>(), limbs = new List<int>();
+                List<int> strands = new List<int>(), cloth = new List<int>();
                 for (int i = 0; i < data.Particles.Length; i++)
                 {
                     float r = data.Particles[i].Radius;
                     if (r < 0) strands.Add(i);
                     else if (r >= PalmDepth)
-                        limbs.Add(i);
+                        cloth.Add(i);
                 }
 
                 hairIdx = strands.ToArray();
-                clothIdx = limbs.ToArray();
+                clothIdx = cloth.ToArray();
             }
 
             bool any = false;
             // Two passes let a strand pushed by one cloth particle be checked again against the
             // others.
             for (int pass = 0; pass < 2; pass++)
-                foreach (int hik in hairIdx)
+                foreach (int h in hairIdx)
                 {
                     // A hair strand's radius is stored negative. It is flipped and shrunk to 80%
                     // so strands can settle closer to the cloth.
-                    float qR = -data.Particles[hik].Radius * s * 0.8f;
-                    Vector3 hiHead = Head(hik);
-                    foreach (int qik in clothIdx)
+                    float hairR = -data.Particles[h].Radius * s * 0.8f;
+                    Vector3 hairHead = Head(h);
+                    foreach (int c in clothIdx)
                     {
-                        float qR2 = data.Particles[qik].Radius * s;
-                        Vector3 qHead = Head(qik);
-                        Vector3 hairMid = (hiHead + px[hik]) * 0.5f;
-                        Vector3 clothMid = (qHead + px[qik]) * 0.5f;
-                        float reach = (plen[hik] + plen[qik]) * 0.5f * s + qR + qR2;
+                        float clothR = data.Particles[c].Radius * s;
+                        Vector3 clothHead = Head(c);
+                        Vector3 hairMid = (hairHead + px[h]) * 0.5f;
+                        Vector3 clothMid = (clothHead + px[c]) * 0.5f;
+                        float reach = (plen[h] + plen[c]) * 0.5f * s + hairR + clothR;
                         // A cheap bounding test between the two segment midpoints comes first. The
                         // exact closest-point test runs only for pairs within half their summed
                         // lengths plus both radii.
                         if ((hairMid - clothMid).sqrMagnitude > reach * reach) continue;
-                        ClosestSegments(hiHead, px[hik], qHead, px[qik], out float ha, out float qa);
-                        Vector3 p = Vector3.LerpUnclamped(hiHead, px[hik], ha);
-                        Vector3 qS = Vector3.LerpUnclamped(qHead, px[qik], qa);
-                        Vector3 ai = p - qS;
-                        float d = ai.magnitude;
-                        float share = qR + qR2;
+                        ClosestSegments(hairHead, px[h], clothHead, px[c], out float hairT, out float clothT);
+                        Vector3 hairPoint = Vector3.LerpUnclamped(hairHead, px[h], hairT);
+                        Vector3 clothPoint = Vector3.LerpUnclamped(clothHead, px[c], clothT);
+                        Vector3 apart = hairPoint - clothPoint;
+                        float d = apart.magnitude;
+                        float radii = hairR + clothR;
                         // Pairs already apart, or whose closest points coincide, are skipped, so
                         // the push direction is never divided by zero.
-                        if (d >= share || d < 1e-6f) continue;
-                        // surf is the full overlap along the separating direction. Example: share
+                        if (d >= radii || d < 1e-6f) continue;
+                        // surf is the full overlap along the separating direction. Example: radii
                         // 0.5 and d 0.3 give a push of length 0.2.
-                        Vector3 surf = ai * ((share - d) / d);
+                        Vector3 surf = apart * ((radii - d) / d);
                         // Hair takes 60% and cloth 40% of the overlap, weighted by how far along
                         // each segment the contact lies (at least 0.25). Contact near the fixed
                         // head hardly moves the tip.
-                        Vector3 da = surf * (0.6f * Mathf.Max(ha, PalmDepth));
-                        Vector3 qab = surf * (0.4f * Mathf.Max(qa, PalmDepth));
-                        px[hik] += da;
+                        Vector3 hairPush = surf * (0.6f * Mathf.Max(hairT, PalmDepth));
+                        Vector3 clothPush = surf * (0.4f * Mathf.Max(clothT, PalmDepth));
+                        px[h] += hairPush;
                         // The previous position moves by the same amount, so resolving the contact
                         // adds no velocity.
-                        pprev[hik] += da;
-                        px[qik] -= qab;
-                        pprev[qik] -= qab;
+                        pprev[h] += hairPush;
+                        px[c] -= clothPush;
+                        pprev[c] -= clothPush;
                         any = true;
                     }
                 }
