@@ -110,7 +110,7 @@ for sd in '左右':
             (sd + 'ひじ', (0, 0, 0), sub(pos(sd + '手首'), pos(sd + 'ひじ')), 0.5)]
 
 
-def gun(w, p0, p1, hw, hd, muzzle):
+def weapon(w, p0, p1, hw, hd, muzzle):
     vs, ns, uvs, t = box(p0, p1, hw, hd)
     w.i(len(vs)); w.v(*vs); w.v(*ns); w.v(*uvs); w.i(len(t), *t); w.v(muzzle)
 
@@ -128,8 +128,8 @@ for nm in curl:
     w.i(P[nm]); w.f(0, 0, math.sin(h), math.cos(h))
 for sd in '左右':
     wr = pos(sd + '手首'); w.v(mul(add(add(wr, mul(sub(pos(sd + '中指１'), wr), 0.55)), (0, -0.25, 0.1)), K))
-gun(w, (0, 0, 0), (0, 12, 0), 0.06, 0.2, (0, 12, 0))
-gun(w, (0, 0, 0), (0, 11, 0), 0.12, 0.3, (0, 0, 0))
+weapon(w, (0, 0, 0), (0, 12, 0), 0.06, 0.2, (0, 12, 0))
+weapon(w, (0, 0, 0), (0, 11, 0), 0.12, 0.3, (0, 0, 0))
 w.i(len(PT))
 for p in PT: w.i(p[0]); w.v(mul(p[1], K)); w.i(*p[2:5]); w.f(*p[5:9], p[9] * K)
 w.i(len(LINKS))

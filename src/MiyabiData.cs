@@ -70,9 +70,9 @@ namespace MiyabiMercenary
         // palm positions of both hands
         public Vector3[] Palm = new Vector3[2];
         // her katana and scabbard meshes: index 0 katana, 1 scabbard
-        public Gun[] Guns = new Gun[2];
+        public Weapon[] Weapons = new Weapon[2];
 
-        internal sealed class Gun
+        internal sealed class Weapon
         {
             public Mesh Mesh;
             public Vector3 Muzzle;
@@ -182,7 +182,7 @@ namespace MiyabiMercenary
                     gm.RecalculateBounds();
                     gm.RecalculateTangents();
                     gm.hideFlags = HideFlags.DontUnloadUnusedAsset;
-                    d.Guns[gi] = new Gun { Mesh = gm, Muzzle = V(r) };
+                    d.Weapons[gi] = new Weapon { Mesh = gm, Muzzle = V(r) };
                 }
                 int np = r.ReadInt32();
                 d.Particles = new Particle[np];

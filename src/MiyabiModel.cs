@@ -834,7 +834,7 @@ namespace MiyabiMercenary
         {
             GameObject obj = new GameObject(objName) { layer = root.layer };
             obj.transform.SetParent(parent, false);
-            obj.AddComponent<MeshFilter>().sharedMesh = data.Guns[index].Mesh;
+            obj.AddComponent<MeshFilter>().sharedMesh = data.Weapons[index].Mesh;
             MeshRenderer renderer = obj.AddComponent<MeshRenderer>();
             renderer.sharedMaterial = MakeMaterial("miyabi_katana.png");
             renderer.shadowCastingMode = ShadowCastingMode.On;
