@@ -281,16 +281,16 @@ namespace UnityEngine
 
     public sealed class Transform : Component
     {
-        Vector3 position0;
-        Quaternion rotation0 = Quaternion.identity;
-        Vector3 scale0 = Vector3.one;
+        Vector3 localPositionValue;
+        Quaternion localRotationValue = Quaternion.identity;
+        Vector3 localScaleValue = Vector3.one;
         Transform parentValue;
         internal readonly List<Transform> children = new List<Transform>();
 
-        public Vector3 localPosition { get => position0; set => position0 = value; }
-        public Quaternion localRotation { get => rotation0; set => rotation0 = value; }
-        public Vector3 localScale { get => scale0; set => scale0 = value; }
-        public Vector3 localEulerAngles { get => rotation0.eulerAngles; set => rotation0 = Quaternion.Euler(value); }
+        public Vector3 localPosition { get => localPositionValue; set => localPositionValue = value; }
+        public Quaternion localRotation { get => localRotationValue; set => localRotationValue = value; }
+        public Vector3 localScale { get => localScaleValue; set => localScaleValue = value; }
+        public Vector3 localEulerAngles { get => localRotationValue.eulerAngles; set => localRotationValue = Quaternion.Euler(value); }
 
         public Transform parent { get => parentValue; set => SetParent(value, true); }
         public Transform root => parentValue is null ? this : parentValue.root;
@@ -321,22 +321,22 @@ namespace UnityEngine
         }
 
         public Matrix4x4 localToWorldMatrix =>
-            parentValue is null ? Matrix4x4.TRS(position0, rotation0, scale0) : parentValue.localToWorldMatrix * Matrix4x4.TRS(position0, rotation0, scale0);
+            parentValue is null ? Matrix4x4.TRS(localPositionValue, localRotationValue, localScaleValue) : parentValue.localToWorldMatrix * Matrix4x4.TRS(localPositionValue, localRotationValue, localScaleValue);
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 
         public Vector3 position
         {
-            get => parentValue is null ? position0 : parentValue.localToWorldMatrix.MultiplyPoint3x4(position0);
-            set => position0 = parentValue is null ? value : parentValue.worldToLocalMatrix.MultiplyPoint3x4(value);
+            get => parentValue is null ? localPositionValue : parentValue.localToWorldMatrix.MultiplyPoint3x4(localPositionValue);
+            set => localPositionValue = parentValue is null ? value : parentValue.worldToLocalMatrix.MultiplyPoint3x4(value);
         }
 
         public Quaternion rotation
         {
-            get => parentValue is null ? rotation0 : parentValue.rotation * rotation0;
-            set => rotation0 = parentValue is null ? value : Quaternion.Inverse(parentValue.rotation) * value;
+            get => parentValue is null ? localRotationValue : parentValue.rotation * localRotationValue;
+            set => localRotationValue = parentValue is null ? value : Quaternion.Inverse(parentValue.rotation) * value;
         }
 
-        public Vector3 lossyScale => parentValue is null ? scale0 : Vector3.Scale(parentValue.lossyScale, scale0);
+        public Vector3 lossyScale => parentValue is null ? localScaleValue : Vector3.Scale(parentValue.lossyScale, localScaleValue);
         public Vector3 forward => rotation * Vector3.forward;
 
         public void SetPositionAndRotation(Vector3 worldPosition, Quaternion worldRotation)
